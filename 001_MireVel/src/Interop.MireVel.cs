@@ -1,0 +1,39 @@
+namespace MireVel
+{
+	using System.Runtime.InteropServices;
+	using System;
+
+	internal sealed partial class _IAlsavikSmartCardReaderComEvents_EventProvider : _IAlsavikSmartCardReaderComEvents_Event, IDisposable
+	{
+		private System.Runtime.InteropServices.ComTypes.IConnectionPointContainer m_ConnectionPointContainer;
+
+		private System.Collections.ArrayList m_aEventSinkHelpers;
+
+		System.Runtime.InteropServices.ComTypes.IConnectionPoint m_ConnectionPoint;
+
+		private void Init()
+		{
+			System.Runtime.InteropServices.ComTypes.IConnectionPoint tempConnectionPoint = null;
+			System.Guid tmpGuid = new System.Guid(0x67652A2B,0x278A,0x4B84,0x9F,0x61,0x65,0xF8,0x99,0xA1,0x00,0x4F);
+			// The GUID names the outgoing event interface; the lookup throws a COMException if the
+			// component does not expose it.
+			m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out tempConnectionPoint);
+			m_ConnectionPoint = tempConnectionPoint;
+			m_aEventSinkHelpers = new System.Collections.ArrayList();
+		}
+
+		public _IAlsavikSmartCardReaderComEvents_EventProvider(Object obj)
+		{
+			// Throws InvalidCastException unless obj is a connection point container.
+			m_ConnectionPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer) obj;
+		}
+
+		public void Dispose()
+		{
+			this.Finalize();
+			// Cleanup has already run, so finalization is suppressed to keep it from running
+			// twice.
+			GC.SuppressFinalize(this);
+		}
+	}
+}
