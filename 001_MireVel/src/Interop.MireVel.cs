@@ -30,7 +30,7 @@ namespace MireVel
 
 		public void Dispose()
 		{
-			this.Finalize();
+			Cleanup();
 			// Cleanup has already run, so finalization is suppressed to keep it from running
 			// twice.
 			GC.SuppressFinalize(this);

@@ -38,6 +38,42 @@ namespace MireVel
     [Guid("06598046-EBCA-424A-9F6A-4C01DBE17C8A")]
     public interface IAlsavikSmartCardReaderCom
     {
+        [DispId(1)]
+        string VersionDetails
+        {
+            [DispId(1)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(2)]
+        string AllReaders
+        {
+            [DispId(2)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(3)]
+        short SelectReader
+        {
+            [DispId(3)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [param: In]
+            set;
+        }
+
+        [DispId(4)]
+        string ReaderSerialNumber
+        {
+            [DispId(4)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
         [DispId(5)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         void CardActivate();
@@ -55,10 +91,54 @@ namespace MireVel
         [return: MarshalAs(UnmanagedType.BStr)]
         string GetContractDetails([In] short ContractNumber);
 
+        [DispId(9)]
+        int ReadSmartCardNumber
+        {
+            [DispId(9)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+        }
+
+        [DispId(10)]
+        string CardAndHolderData
+        {
+            [DispId(10)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(11)]
+        string CardContractsData
+        {
+            [DispId(11)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(12)]
+        string CardTransactions
+        {
+            [DispId(12)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
         [DispId(13)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.BStr)]
         string GetCardTransactionDetails([In] short TransactionNumber);
+
+        [DispId(14)]
+        string SmartCardCountersValues
+        {
+            [DispId(14)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
 
         /// <summary>
         /// Runs under dispatch id 15. Returns a string reply from the component, and no status code
@@ -70,6 +150,29 @@ namespace MireVel
         [return: MarshalAs(UnmanagedType.BStr)]
         string WriteData([In] uint CardDataLength, [In, MarshalAs(UnmanagedType.BStr)] string CardData);
 
+        [DispId(16)]
+        string CardSpecialTransactions
+        {
+            [DispId(16)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(17)]
+        string LastStatus
+        {
+            [DispId(17)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [SpecialName]
+        [DispId(18)]
+        int get_ReadSmartCardNumberNew(out short statusCode, [MarshalAs(UnmanagedType.BStr)] out string statusDescription);
+
         /// <summary>
         /// Property accessor for dispatch id 19, which is why it carries SpecialName. The serial
         /// number is the return value, and the out parameters carry the status code and message.
@@ -79,6 +182,35 @@ namespace MireVel
         [SpecialName]
         [DispId(19)]
         string get_ReadSerialNumberNew(out int statusCode, [MarshalAs(UnmanagedType.BStr)] out string statusDescription);
+    }
+
+    [ComImport]
+    [Guid("67652A2B-278A-4B84-9F61-65F899A1004F")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    [TypeLibType(4096)]
+    public interface _IAlsavikSmartCardReaderComEvents
+    {
+    }
+
+    [ComEventInterface(typeof(_IAlsavikSmartCardReaderComEvents), typeof(_IAlsavikSmartCardReaderComEvents_EventProvider))]
+    [TypeLibType(16)]
+    [ComVisible(false)]
+    public interface _IAlsavikSmartCardReaderComEvents_Event
+    {
+    }
+
+    [ComImport]
+    [Guid("354F4B5E-CB5C-4144-8624-7773287C53C6")]
+    [CoClass(typeof(AlsavikSmartCardReaderATLDLGControllerClass))]
+    public interface AlsavikSmartCardReaderATLDLGController : IAlsavikSmartCardReaderATLDLGController
+    {
+    }
+
+    [ComImport]
+    [Guid("06598046-EBCA-424A-9F6A-4C01DBE17C8A")]
+    [CoClass(typeof(AlsavikSmartCardReaderComClass))]
+    public interface AlsavikSmartCardReaderCom : IAlsavikSmartCardReaderCom, _IAlsavikSmartCardReaderComEvents_Event
+    {
     }
 
     /// <summary>
@@ -107,6 +239,42 @@ namespace MireVel
     [TypeLibType(2)]
     public class AlsavikSmartCardReaderComClass : IAlsavikSmartCardReaderCom, _IAlsavikSmartCardReaderComEvents_Event, AlsavikSmartCardReaderCom
     {
+        [DispId(1)]
+        public virtual extern string VersionDetails
+        {
+            [DispId(1)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(2)]
+        public virtual extern string AllReaders
+        {
+            [DispId(2)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(3)]
+        public virtual extern short SelectReader
+        {
+            [DispId(3)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [param: In]
+            set;
+        }
+
+        [DispId(4)]
+        public virtual extern string ReaderSerialNumber
+        {
+            [DispId(4)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(5)]
         public virtual extern void CardActivate();
@@ -124,15 +292,82 @@ namespace MireVel
         [MethodImpl(MethodImplOptions.InternalCall)]
         public virtual extern string GetContractDetails([In] short ContractNumber);
 
+        [DispId(9)]
+        public virtual extern int ReadSmartCardNumber
+        {
+            [DispId(9)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+        }
+
+        [DispId(10)]
+        public virtual extern string CardAndHolderData
+        {
+            [DispId(10)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(11)]
+        public virtual extern string CardContractsData
+        {
+            [DispId(11)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(12)]
+        public virtual extern string CardTransactions
+        {
+            [DispId(12)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
         [DispId(13)]
         [return: MarshalAs(UnmanagedType.BStr)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         public virtual extern string GetCardTransactionDetails([In] short TransactionNumber);
 
+        [DispId(14)]
+        public virtual extern string SmartCardCountersValues
+        {
+            [DispId(14)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
         [DispId(15)]
         [return: MarshalAs(UnmanagedType.BStr)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         public virtual extern string WriteData([In] uint CardDataLength, [In, MarshalAs(UnmanagedType.BStr)] string CardData);
+
+        [DispId(16)]
+        public virtual extern string CardSpecialTransactions
+        {
+            [DispId(16)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(17)]
+        public virtual extern string LastStatus
+        {
+            [DispId(17)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(18)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [SpecialName]
+        public virtual extern int get_ReadSmartCardNumberNew(out short statusCode, [MarshalAs(UnmanagedType.BStr)] out string statusDescription);
 
         /// <summary>
         /// The attributes and dispatch id must match the interface declaration at line 64. Interop

@@ -149,17 +149,20 @@ namespace RavKavLib
 
                 LogInfo("In First RavKavService");
 
-                LogInfo("Dbg1");
-                WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
-                LogInfo("Dbg2");
-                if (WebOperationContext.Current.IncomingRequest.Method == "OPTIONS")
+                if (OperationContext.Current.IncomingMessageProperties.ContainsKey(System.ServiceModel.Channels.HttpRequestMessageProperty.Name)) // CORS for web pages, not the internal contract
                 {
-                    LogInfo("Dbg22");
-                    WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
-                    WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Accept");
-                    WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Max-Age", "1728000");
+                    LogInfo("Dbg1");
+                    WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
+                    LogInfo("Dbg2");
+                    if (WebOperationContext.Current.IncomingRequest.Method == "OPTIONS")
+                    {
+                        LogInfo("Dbg22");
+                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
+                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Accept");
+                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Max-Age", "1728000");
+                    }
+                    LogInfo("CORS OK");
                 }
-                LogInfo("CORS OK");
 
                 try
                 {
@@ -296,7 +299,7 @@ namespace RavKavLib
                 allSockets = new List<IWebSocketConnection>();
                 var server = new WebSocketServer("wss://local.example:9393")
                 {
-                    Certificate = new X509Certificate2("D:\\WebProject\\trunk\\RavKav\\RavKavSvc\\local.example.pfx"),
+                    Certificate = new X509Certificate2(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "local.example.pfx")),
                     RestartAfterListenError = true
                 };
 
@@ -334,7 +337,16 @@ namespace RavKavLib
 
         private static bool UpdateClients(string news)
         {
-            return true;
+            try
+            {
+                allSockets.ToList().ForEach(s => s.Send(news));
+                return true;
+            }
+            catch (Exception e)
+            {
+                LogErr("UpdateClients::Ex: " + e.Message);
+                return false;
+            }
         }
 
         private static void LogInfo(string msg)
@@ -352,7 +364,7 @@ namespace RavKavLib
         {
             try
             {
-                if (DebugMode >= 0)
+                if (DebugMode > 0)
                     eventLog.WriteEntry("Dbg: " + msg, EventLogEntryType.Information);
             }
             catch (Exception e)
@@ -545,7 +557,7 @@ namespace RavKavLib
 
         public void SmartCardOpen(Int16 i)
         {
-            SmartCardReaderSelect(SelectedReaderNumber);
+            SmartCardReaderSelect(i);
         }
 
         public void SmartCardOpenSelected()
@@ -1034,7 +1046,7 @@ namespace RavKavLib
         public void SetDebugMode(Byte mode)
         {
             DebugMode = mode;
-            if (DebugMode >= 0)
+            if (DebugMode > 0)
                 LogInfo("Enabling Debug Mode");
             else
                 LogInfo("Disab ling Debug Mode");

@@ -1,0 +1,65 @@
+// Stand-in for the GemCard library (PC/SC card access; not served by any registry): lists the
+// simulated readers and watches one reader's card, raising OnCardInserted / OnCardRemoved.
+using System.Threading;
+using RavKav.Stubs;
+
+namespace GemCard
+{
+    public enum DISCONNECT
+    {
+        Unpower
+    }
+
+    public delegate void CardInsertedEventHandler(string reader);
+
+    public delegate void CardRemovedEventHandler(string reader);
+
+    public class CardNative
+    {
+        private CancellationTokenSource watch;
+
+        public event CardInsertedEventHandler OnCardInserted;
+
+        public event CardRemovedEventHandler OnCardRemoved;
+
+        public string[] ListReaders()
+        {
+            return ReaderSimulation.Readers();
+        }
+
+        public void StartCardEvents(string reader)
+        {
+            StopCardEvents();
+            var stop = watch = new CancellationTokenSource();
+            new Thread(() => Watch(reader, stop.Token)) { IsBackground = true }.Start();
+        }
+
+        public void StopCardEvents()
+        {
+            if (watch != null)
+                watch.Cancel();
+        }
+
+        // Lets go of the reader: no card connection is held here, so what ends is the watch.
+        public void Disconnect(DISCONNECT disposition)
+        {
+            StopCardEvents();
+        }
+
+        private void Watch(string reader, CancellationToken stop)
+        {
+            bool hadCard = ReaderSimulation.HasCard(reader);
+            while (!stop.WaitHandle.WaitOne(200))
+            {
+                bool hasCard = ReaderSimulation.HasCard(reader);
+                if (hasCard == hadCard)
+                    continue;
+                hadCard = hasCard;
+                if (hasCard)
+                    OnCardInserted?.Invoke(reader);
+                else
+                    OnCardRemoved?.Invoke(reader);
+            }
+        }
+    }
+}
