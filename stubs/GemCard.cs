@@ -40,10 +40,9 @@ namespace GemCard
                 watch.Cancel();
         }
 
-        // Lets go of the reader: no card connection is held here, so what ends is the watch.
+        // Ends the connection to the card; the simulation holds none (the engine stand-in reads the card).
         public void Disconnect(DISCONNECT disposition)
         {
-            StopCardEvents();
         }
 
         private void Watch(string reader, CancellationToken stop)
