@@ -10,13 +10,6 @@ namespace RavKav.Tests
 {
     public class CardReaderTests
     {
-        private static void Open(string version = "1")
-        {
-            Service.Get("VersionDetailsGetRest/" + version);
-            Service.Get("SmartCardReadersGetAllRest");
-            Service.Post("SmartCardReaderSelectRest/0");
-        }
-
         [Fact]
         public void VersionDetails_TellsTheEngineAndTheRunMode()
         {
@@ -53,7 +46,7 @@ namespace RavKav.Tests
             {
                 service.AddReader("Reader A", "111", true);
                 service.AddReader("Reader B", "222", true);
-                Open();
+                Service.Open();
                 Assert.Equal("111", Service.Get("SmartCardReaderGetSerialNumberRest"));
                 Service.Post("SmartCardOpenRest/1");
                 Assert.Equal("222", Service.Get("SmartCardReaderGetSerialNumberRest"));
@@ -68,7 +61,7 @@ namespace RavKav.Tests
             using (var service = new Service())
             {
                 Assert.Equal("-1", Service.Get("SmartCardNumberGetRest"));
-                Open();
+                Service.Open();
                 Assert.Equal(Service.CardNumber, Service.Get("SmartCardNumberGetRest"));
                 Assert.Equal("True", Service.Get("SmartCardIsPresentRest"));
                 Assert.Equal("SmartcardIsInTheReader", Service.Get("ServiceStateGetRest"));
@@ -84,7 +77,7 @@ namespace RavKav.Tests
         {
             using (var service = new Service())
             {
-                Open();
+                Service.Open();
                 Assert.Equal(File.ReadAllText(Path.Combine(service.Card(), "CardAndHolderData.json")), Service.Get("SmartCardAndHolderDetailsGetRest"));
                 Assert.Equal(File.ReadAllText(Path.Combine(service.Card(), "CardContractsData.json")), Service.Get("SmartCardConractsGetAllRest"));
                 Assert.Equal(File.ReadAllText(Path.Combine(service.Card(), "CardTransactions.json")), Service.Get("SmartCardTransactionsGetAllRest"));
@@ -97,7 +90,7 @@ namespace RavKav.Tests
         {
             using (new Service())
             {
-                Open();
+                Service.Open();
                 Assert.Equal("e1c1c2d1f10a", Service.Get("SmartCardGetDumpRest"));
             }
         }
@@ -107,7 +100,7 @@ namespace RavKav.Tests
         {
             using (var service = new Service())
             {
-                Open();
+                Service.Open();
                 var written = JObject.Parse(Service.Post("SmartCardWriteDataRest/5/00b2010c1d"));
                 Assert.Equal("0", (string)written["WriteStatus"]);
                 Assert.EndsWith("9000", (string)written["OutData"]);
@@ -126,7 +119,7 @@ namespace RavKav.Tests
         {
             using (var service = new Service())
             {
-                Open();
+                Service.Open();
                 Service.Get("SmartCardReaderGetSerialNumberRest");
                 Assert.Equal("ReaderSerialNumber: OK", Service.Get("GetLastSCEngineStateRest"));
 
@@ -147,7 +140,7 @@ namespace RavKav.Tests
         {
             using (new Service())
             {
-                Open();
+                Service.Open();
                 Service.Post("SmartCardCloseRest");
                 Assert.Equal("NoSmartcardIsInTheReader", Service.Get("ServiceStateGetRest"));
                 Assert.Equal("SmartcardIsInTheReader", Service.Get("ServiceStateGetRest"));

@@ -7,12 +7,11 @@ namespace RavKav.Tests
     /// <summary>Contract writing through the remote SAM stand-in, in development mode.</summary>
     public class ContractTests
     {
-        private static Service Open(string version = "YOUR_DEV_MODE_KEY")
+        private static Service Open()
         {
             var service = new Service();
             service.StartRemoteSam();
-            Service.Get("VersionDetailsGetRest/" + version);
-            Service.Post("SmartCardReaderSelectRest/0");
+            Service.Open("YOUR_DEV_MODE_KEY");
             return service;
         }
 

@@ -72,6 +72,14 @@ namespace RavKav.Tests
             WaitForPort(3321);
         }
 
+        /// <summary>What a web page does first: the version, the readers, then reader 0 selected.</summary>
+        public static void Open(string version = "1")
+        {
+            Get("VersionDetailsGetRest/" + version);
+            Get("SmartCardReadersGetAllRest");
+            Post("SmartCardReaderSelectRest/0");
+        }
+
         /// <summary>The string a route answers, unwrapped from {"...Result": ..} where it is wrapped.</summary>
         public static string Get(string route)
         {
