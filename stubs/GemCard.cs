@@ -31,7 +31,8 @@ namespace GemCard
         {
             StopCardEvents();
             var stop = watch = new CancellationTokenSource();
-            new Thread(() => Watch(reader, stop.Token)) { IsBackground = true }.Start();
+            bool hadCard = ReaderSimulation.HasCard(reader);
+            new Thread(() => Watch(reader, hadCard, stop.Token)) { IsBackground = true }.Start();
         }
 
         public void StopCardEvents()
@@ -45,9 +46,8 @@ namespace GemCard
         {
         }
 
-        private void Watch(string reader, CancellationToken stop)
+        private void Watch(string reader, bool hadCard, CancellationToken stop)
         {
-            bool hadCard = ReaderSimulation.HasCard(reader);
             while (!stop.WaitHandle.WaitOne(200))
             {
                 bool hasCard = ReaderSimulation.HasCard(reader);

@@ -33,12 +33,12 @@ namespace System.Management
         public void Start()
         {
             int eventType = int.Parse(Regex.Match(Query.QueryString, @"EventType\s*=\s*(\d+)").Groups[1].Value);
-            new Thread(() => Watch(eventType)) { IsBackground = true }.Start();
+            var before = ReaderSimulation.Readers();
+            new Thread(() => Watch(eventType, before)) { IsBackground = true }.Start();
         }
 
-        private void Watch(int eventType)
+        private void Watch(int eventType, string[] before)
         {
-            var before = ReaderSimulation.Readers();
             while (true)
             {
                 Thread.Sleep(200);
