@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RavKav.Tests
@@ -48,6 +51,18 @@ namespace RavKav.Tests
                 Assert.Equal("Fail", (string)cardError["Status"]);
                 Assert.Equal("6581", (string)cardError["StatusDesc"]);
                 Directory.Delete(Path.Combine(service.Card(), "apdu.log"));
+
+                // apdu.log as a pipe holds each APDU until it is read: the SAM goes away before the close is run.
+                var apduPipe = Path.Combine(service.Card(), "apdu.log");
+                Process.Start("mkfifo", "\"" + apduPipe + "\"").WaitForExit();
+                var closeFails = Task.Run(() => Service.Contract("SmartCardWriteContractRest", "token-1"));
+                File.ReadAllText(apduPipe);
+                File.ReadAllText(apduPipe);
+                Thread.Sleep(1000);
+                service.StopRemoteSam();
+                Assert.Equal("948e000004\n", File.ReadAllText(apduPipe));
+                Assert.Equal("Fail", (string)closeFails.Result["Status"]);
+                Assert.StartsWith("SendToSmartCard::RunTransactionWww", (string)closeFails.Result["RunStatusDesc"]);
 
                 Service.Get("VersionDetailsGetRest/production");
                 var unreachable = Service.Contract("SmartCardWriteContractRest", "token-1");

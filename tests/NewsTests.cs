@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RavKav.Tests
@@ -133,6 +134,18 @@ namespace RavKav.Tests
                     Thread.Sleep(500);
                     Service.Post("SmartCardReaderSelectRest/0");
                     Service.Eventually(() => browser.Got("NewState::SmartcardIsInTheReader"));
+
+                    // A reader plugged while a REST call holds the reader (a select does for a second): the refresh waits for it.
+                    Service.Post("SetDebugModeRest/1");
+                    var select = Task.Run(() => Service.Post("SmartCardReaderSelectRest/0"));
+                    Thread.Sleep(500);
+                    var other = Service.Scm.Replace(" 0", " 1");
+                    service.AddReader(other, "1", false);
+                    select.Wait();
+                    Func<string[]> readerUse = () => service.LogEntries().Where(entry => entry.Contains("Dbg: SmartCardReaderSelect OK") || entry.Contains("Dbg: Done SmartCardNumberGet")).ToArray();
+                    Service.Eventually(() => readerUse().Length == 2);
+                    Assert.Contains("SmartCardReaderSelect OK", readerUse()[0]);
+                    Directory.Delete(Path.Combine(service.Readers, other), true);
 
                     Directory.Delete(service.Card(), true);
                     Service.Eventually(() => browser.Got("NewState::NoSmartcardIsInTheReader"));

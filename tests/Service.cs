@@ -72,6 +72,12 @@ namespace RavKav.Tests
             WaitForPort(3321);
         }
 
+        public void StopRemoteSam()
+        {
+            remoteSam.Kill();
+            remoteSam.WaitForExit();
+        }
+
         /// <summary>What a web page does first: the version, the readers, then reader 0 selected.</summary>
         public static void Open(string version = "1")
         {
@@ -98,7 +104,7 @@ namespace RavKav.Tests
 
         public string[] LogEntries()
         {
-            return Directory.GetFiles(Log, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
+            return Directory.GetFiles(Log, "*.log", SearchOption.AllDirectories).OrderBy(file => int.Parse(Path.GetFileNameWithoutExtension(file))).Select(File.ReadAllText).ToArray();
         }
 
         /// <summary>Waits for what a background job does (hot-plug, news) to show.</summary>

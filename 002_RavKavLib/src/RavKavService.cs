@@ -324,7 +324,7 @@ namespace RavKavLib
                     };
                     socket.OnBinary = message =>
                     {
-                        foreach (var s in allSockets)                        
+                        foreach (var s in allSockets.ToList())                        
                             s.Send(message);                            
                     };
                 });
@@ -960,7 +960,7 @@ namespace RavKavLib
                             {                               
                                 channelId = "-1";
                                 inApduPtr = "9000";
-                                Task.Factory.StartNew(() => runRes = remoteSamSoapClient.RunTransactionWww(stepNumber, dataSize, OutData, fdate, smartCardNumber));
+                                runRes = remoteSamSoapClient.RunTransactionWww(stepNumber, dataSize, OutData, fdate, smartCardNumber);
                                 break;
                             }
                         }
@@ -1034,9 +1034,7 @@ namespace RavKavLib
                 LogErr("Error: " + e.Message);
                 LogErr("More Details: " + GetLastSCEngineState());
 
-                var Result = getSendToSmartCardResult("Fail", "Fail", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
-
-                Result = Result + ", with exception: " + e.Message;
+                var Result = getSendToSmartCardResult("Fail", "Fail, with exception: " + e.Message, openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
 
                 return Result;
             }
@@ -1096,7 +1094,7 @@ namespace RavKavLib
         }
         private void HardwareCheckerThreadFunc()
         {
-            lock (csStatusLock)
+            lock (csLock)
             {
                 if (SelectedReaderNumber != -1)
                 {
