@@ -12,7 +12,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Xml;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Hosting;
 using MireVel;
 using Fleck;
@@ -34,7 +33,6 @@ namespace RavKavLib
         private static int quantum;
         private static Int16 SelectedReaderNumber = -1;
         private static string ServiceVersion;
-        private static object csStatusLock = null;
         private static List<IWebSocketConnection> allSockets = null;
         private static string AllTheReaders = "";
         private enum EventType
@@ -122,7 +120,6 @@ namespace RavKavLib
             DebugMode = 0;
             SelectedReaderNumber = -1;
             csLock = new object();
-            csStatusLock = new object();
             quantum = 25;
 
             Assembly service = Assembly.GetExecutingAssembly();
