@@ -5,7 +5,7 @@
  * by RAVKAV_READERS (default "readers"), one sub-folder a connected reader, ordered by name, with
  * "serial" and "card/" (number, the JSON records, apdu.log) inside.
  * Vtable: IUnknown, IDispatch (not implemented), then the interface's members in declaration
- * order (001_MireVel/src/MireVel.cs). Strings cross as Mono's BSTRs. */
+ * order (MireVel/MireVel.cs). Strings cross as Mono's BSTRs. */
 #include <dirent.h>
 #include <pthread.h>
 #include <stdint.h>
