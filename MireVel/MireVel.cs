@@ -24,7 +24,7 @@ namespace MireVel
     /// native member.
     /// </summary>
     [ComImport]
-    [TypeLibType(4288)]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDual)]
     [Guid("354F4B5E-CB5C-4144-8624-7773287C53C6")]
     public interface IAlsavikSmartCardReaderATLDLGController
     {
@@ -34,7 +34,7 @@ namespace MireVel
     }
 
     [ComImport]
-    [TypeLibType(4288)]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDual)]
     [Guid("06598046-EBCA-424A-9F6A-4C01DBE17C8A")]
     public interface IAlsavikSmartCardReaderCom
     {
@@ -187,13 +187,13 @@ namespace MireVel
     [ComImport]
     [Guid("67652A2B-278A-4B84-9F61-65F899A1004F")]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [TypeLibType(4096)]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable)]
     public interface _IAlsavikSmartCardReaderComEvents
     {
     }
 
     [ComEventInterface(typeof(_IAlsavikSmartCardReaderComEvents), typeof(_IAlsavikSmartCardReaderComEvents_EventProvider))]
-    [TypeLibType(16)]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
     [ComVisible(false)]
     public interface _IAlsavikSmartCardReaderComEvents_Event
     {
@@ -218,7 +218,7 @@ namespace MireVel
     /// registered for the CLSID, or construction fails with a COMException.
     /// </summary>
     [ComImport]
-    [TypeLibType(2)]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     [Guid("4733FFF6-7399-4F0D-B0EF-F7E2B902AFFA")]
     [ClassInterface(ClassInterfaceType.None)]
     public class AlsavikSmartCardReaderATLDLGControllerClass : IAlsavikSmartCardReaderATLDLGController, AlsavikSmartCardReaderATLDLGController
@@ -236,7 +236,7 @@ namespace MireVel
     [ClassInterface(ClassInterfaceType.None)]
     [ComSourceInterfaces("MireVel._IAlsavikSmartCardReaderComEvents\0\0")]
     [Guid("435356F9-F33F-403D-B475-1E4AB512FF95")]
-    [TypeLibType(2)]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     public class AlsavikSmartCardReaderComClass : IAlsavikSmartCardReaderCom, _IAlsavikSmartCardReaderComEvents_Event, AlsavikSmartCardReaderCom
     {
         [DispId(1)]
@@ -370,7 +370,7 @@ namespace MireVel
         public virtual extern int get_ReadSmartCardNumberNew(out short statusCode, [MarshalAs(UnmanagedType.BStr)] out string statusDescription);
 
         /// <summary>
-        /// The attributes and dispatch id must match the interface declaration at line 64. Interop
+        /// The attributes and dispatch id must match the interface declaration. Interop
         /// binds by the dispatch id 19, not by member order.
         /// </summary>
         [DispId(19)]

@@ -13,12 +13,10 @@ namespace MireVel
 
 		private void Init()
 		{
-			System.Runtime.InteropServices.ComTypes.IConnectionPoint tempConnectionPoint = null;
-			System.Guid tmpGuid = new System.Guid(0x67652A2B,0x278A,0x4B84,0x9F,0x61,0x65,0xF8,0x99,0xA1,0x00,0x4F);
+			System.Guid tmpGuid = typeof(_IAlsavikSmartCardReaderComEvents).GUID;
 			// The GUID names the outgoing event interface; the lookup throws a COMException if the
 			// component does not expose it.
-			m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out tempConnectionPoint);
-			m_ConnectionPoint = tempConnectionPoint;
+			m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out m_ConnectionPoint);
 			m_aEventSinkHelpers = new System.Collections.ArrayList();
 		}
 
