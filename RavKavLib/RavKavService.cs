@@ -797,21 +797,21 @@ namespace RavKavLib
 
         private string getSendToSmartCardResult(string status, string statusDesc, string openTrStatus, string openTrStatusDesc, string writeStatus, string writeStatusDesc, string runStatus, string runStatusDesc)
         {
-            JObject resStr = new JObject();
+            JObject result = new JObject();
 
-            resStr.Add("Status", status);
-            resStr.Add("StatusDesc", statusDesc);
-            resStr.Add("OpenTrStatus", openTrStatus);
-            resStr.Add("OpenTrStatusDesc", openTrStatusDesc);
-            resStr.Add("WriteStatus", writeStatus);
-            resStr.Add("WriteStatusDesc", writeStatusDesc);
-            resStr.Add("RunStatus", runStatus);
-            resStr.Add("RunStatusDesc", runStatusDesc);
+            result.Add("Status", status);
+            result.Add("StatusDesc", statusDesc);
+            result.Add("OpenTrStatus", openTrStatus);
+            result.Add("OpenTrStatusDesc", openTrStatusDesc);
+            result.Add("WriteStatus", writeStatus);
+            result.Add("WriteStatusDesc", writeStatusDesc);
+            result.Add("RunStatus", runStatus);
+            result.Add("RunStatusDesc", runStatusDesc);
 
-            return resStr.ToString();
+            return result.ToString();
         }
         
-        private string SendToSmartCard(string token, string serverUrl, Int32 operatioCode)
+        private string SendToSmartCard(string token, string serverUrl, Int32 operationCode)
         {
             string openTrStatus = "";
             string openTrStatusDesc = "";
@@ -855,7 +855,7 @@ namespace RavKavLib
                     LogInfo("RAVKAV URL ----- " + urlUsedForOpenTr);
                     openRes = remoteSamSoapClient.OpenTransactionGarvivanWWW(
                         stepNumber,
-                        operatioCode,
+                        operationCode,
                         token,
                         31,
                         smartCardNumber,
@@ -922,9 +922,9 @@ namespace RavKavLib
                             var writeRes = SmartCardWriteData(InApduLength, inApduPtr);
                             LogInfo("Loop SendToSmartCard::SmartCardWriteData, writeRes (Json): " + writeRes);
 
-                            JObject jsonContracts = JObject.Parse(writeRes);
+                            JObject writeResJson = JObject.Parse(writeRes);
 
-                            var mwriteStatus = (string)jsonContracts["WriteStatus"];
+                            var mwriteStatus = (string)writeResJson["WriteStatus"];
                             writeStatus = mwriteStatus;
                             if (mwriteStatus != "0")
                             {
@@ -939,8 +939,8 @@ namespace RavKavLib
                             {
                                 resStr += ", Successfuly wrote to card";
                                 writeStatusDesc = resStr;
-                                dataSizeJson = (string)jsonContracts["OutDataSize"];                                
-                                OutData = (string)jsonContracts["OutData"];
+                                dataSizeJson = (string)writeResJson["OutDataSize"];                                
+                                OutData = (string)writeResJson["OutData"];
                                 Dbg("Loop WriteStatus: " + mwriteStatus + ", OutDataSize: " + dataSizeJson + ", OutData: " + OutData);
                             }
                         }
@@ -1005,7 +1005,7 @@ namespace RavKavLib
                 {
                     LogInfo("SendToSmartCard::Writing finished, with Success");
                     SetServiceStatus(ServiceStatuses.FinishedWriting);
-                    if (operatioCode == 13)
+                    if (operationCode == 13)
                     {
                         var Result = getSendToSmartCardResult("Success", "900" + channelIdOrig, openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
                         return Result;
