@@ -511,11 +511,11 @@ namespace RavKavLib
             try
             {
                 Thread.Sleep(quantum);
-                smartCardNum = (Int64)_alsavikSmartCardReaderObj.ReadSmartCardNumber;
+                smartCardNum = _alsavikSmartCardReaderObj.ReadSmartCardNumber;
 
                 short statusCode;
                 string statusDesc;
-                smartCardNum = (Int64)_alsavikSmartCardReaderObj.get_ReadSmartCardNumberNew(out statusCode, out statusDesc);
+                smartCardNum = _alsavikSmartCardReaderObj.get_ReadSmartCardNumberNew(out statusCode, out statusDesc);
                 Dbg("SmartCardNumberGet: SmartCardNumber: [" + smartCardNum + "], statusCode: [" + statusCode.ToString() + "], statusDesc: [" + statusDesc + "]");
 
                 if (statusCode == -1)
@@ -724,15 +724,15 @@ namespace RavKavLib
                     smartcardDumpStr.Append(environmentDump);
                     foreach (var trDump in contractsDump)
                     {
-                        smartcardDumpStr.Append(trDump.ToString());
+                        smartcardDumpStr.Append(trDump);
                     }
                     foreach (var trDump in transactionsDump)
                     {
-                        smartcardDumpStr.Append(trDump.ToString());
+                        smartcardDumpStr.Append(trDump);
                     }
                     foreach (var trDump in specialEventsDump)
                     {
-                        smartcardDumpStr.Append(trDump.ToString());
+                        smartcardDumpStr.Append(trDump);
                     }
                     smartcardDumpStr.Append(countersDump);
                     Dbg("SmartCardGetDump::step 3 of 3, done");
@@ -843,8 +843,7 @@ namespace RavKavLib
                     LogErr(errStr);
                     SetServiceStatus(ServiceStatuses.FailedWriting);
                     resStr += "Fail, " + errStr;
-                    var Result = getSendToSmartCardResult("Fail", errStr, "", "", "", "", "", "");
-                    return Result;                    
+                    return getSendToSmartCardResult("Fail", errStr, "", "", "", "", "", "");
                 }
 
                 var openRes = "";
@@ -874,8 +873,7 @@ namespace RavKavLib
                     LogErr("More Details: " + GetLastSCEngineState());
                     SetServiceStatus(ServiceStatuses.FailedWriting);
                     resStr += "Fail, " + err;
-                    var Result = getSendToSmartCardResult("Fail", err, openTrStatus, openTrStatusDesc, "", "", "", "");
-                    return Result;                    
+                    return getSendToSmartCardResult("Fail", err, openTrStatus, openTrStatusDesc, "", "", "", "");
                 }
 
                 XmlDocument xmlDoc = new XmlDocument();
@@ -883,9 +881,8 @@ namespace RavKavLib
                 XmlNodeList srvEvents = xmlDoc.GetElementsByTagName("ROW");
                 var channelId = srvEvents[0].Attributes["ChannelID"].Value;
                 var channelIdOrig = channelId;
-                var inApduLength1 = srvEvents[0].Attributes["inApduLength"].Value;
                 int InApduLength = 0;
-                Int32.TryParse(inApduLength1, out InApduLength);
+                Int32.TryParse(srvEvents[0].Attributes["inApduLength"].Value, out InApduLength);
                 var inApduPtr = srvEvents[0].Attributes["inApduPtr"].Value;
                 fdate = srvEvents[0].Attributes["FDate"].Value;
                 Dbg("SendToSmartCard::channelId: " + channelId);                
@@ -924,16 +921,14 @@ namespace RavKavLib
 
                             JObject writeResJson = JObject.Parse(writeRes);
 
-                            var mwriteStatus = (string)writeResJson["WriteStatus"];
-                            writeStatus = mwriteStatus;
-                            if (mwriteStatus != "0")
+                            writeStatus = (string)writeResJson["WriteStatus"];
+                            if (writeStatus != "0")
                             {
                                 resStr += ", Failed to write to card";
                                 writeStatusDesc = resStr;
                                 LogErr("Loop Error occured while writing to SmartCard, will terminate now");
                                 SetServiceStatus(ServiceStatuses.FailedWriting);
-                                var Result = getSendToSmartCardResult("Fail", "Fail", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
-                                return Result;
+                                return getSendToSmartCardResult("Fail", "Fail", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
                             }
                             else
                             {
@@ -941,7 +936,7 @@ namespace RavKavLib
                                 writeStatusDesc = resStr;
                                 dataSizeJson = (string)writeResJson["OutDataSize"];                                
                                 OutData = (string)writeResJson["OutData"];
-                                Dbg("Loop WriteStatus: " + mwriteStatus + ", OutDataSize: " + dataSizeJson + ", OutData: " + OutData);
+                                Dbg("Loop WriteStatus: " + writeStatus + ", OutDataSize: " + dataSizeJson + ", OutData: " + OutData);
                             }
                         }
                     }
@@ -974,8 +969,7 @@ namespace RavKavLib
                         LogErr(err);
                         LogErr("More Details: " + GetLastSCEngineState());
                         SetServiceStatus(ServiceStatuses.FailedWriting);
-                        var Result = getSendToSmartCardResult("Fail", "Fail", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
-                        return Result;                        
+                        return getSendToSmartCardResult("Fail", "Fail", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
                     }
 
                     xmlDoc.LoadXml(runRes);
@@ -1007,13 +1001,11 @@ namespace RavKavLib
                     SetServiceStatus(ServiceStatuses.FinishedWriting);
                     if (operationCode == 13)
                     {
-                        var Result = getSendToSmartCardResult("Success", "900" + channelIdOrig, openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
-                        return Result;
+                        return getSendToSmartCardResult("Success", "900" + channelIdOrig, openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
                     }
                     else
                     {
-                        var Result = getSendToSmartCardResult("Success", "9000", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
-                        return Result;
+                        return getSendToSmartCardResult("Success", "9000", openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
                     }
                 }
                 else
@@ -1031,9 +1023,7 @@ namespace RavKavLib
                 LogErr("Error: " + e.Message);
                 LogErr("More Details: " + GetLastSCEngineState());
 
-                var Result = getSendToSmartCardResult("Fail", "Fail, with exception: " + e.Message, openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
-
-                return Result;
+                return getSendToSmartCardResult("Fail", "Fail, with exception: " + e.Message, openTrStatus, openTrStatusDesc, writeStatus, writeStatusDesc, runStatus, runStatusDesc);
             }
         }
 
@@ -1291,7 +1281,7 @@ namespace RavKavLib
             string res = "";
             lock (csLock)
             {
-                res = SmartCardDeleteContract(token, serverUrl).ToString();
+                res = SmartCardDeleteContract(token, serverUrl);
             }
             Dbg("RavKavService::SmartCardContractDeleteRest, res: " + res);
             return res;
@@ -1303,7 +1293,7 @@ namespace RavKavLib
             string res = "";
             lock (csLock)
             {
-                res = SmartCardWriteContractAndProfile(token, serverUrl).ToString();
+                res = SmartCardWriteContractAndProfile(token, serverUrl);
             }
             Dbg("RavKavService::SmartCardWriteContractAndProfileRest, res: " + res);
             return res;
